@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Security.Cryptography;
 using Xunit;
 
 // The install folder and LogUtil's log file are shared, so no two tests run at once.
@@ -54,6 +57,37 @@ namespace ACLMInstaller.Tests
             Assert.False(Directory.Exists(installDir) && Directory.EnumerateFileSystemEntries(installDir).Any());
         }
 
+        [Fact]
+        public void InstallCopiesFilesFillsGacAndSetsSysId()
+        {
+            MakeCab();
+            string log = Run("/i");
+
+            foreach (string name in programFileNames)
+            {
+                Assert.Equal("content of " + name, File.ReadAllText(installDir + name));
+            }
+            Assert.All(gacNames, name => Assert.True(InGac(name), name));
+            Assert.Matches("name=\"SysID\"\\s+type=\"string\">1589<", File.ReadAllText(RegistryDir("activecheck/values.xml")));
+            Assert.False(Directory.Exists(Path.Combine(root, "exe", "ACLMExtractedFiles")));
+            Assert.EndsWith("Installation finished." + Environment.NewLine, log);
+            Assert.DoesNotContain("StackTrace is:", log);
+        }
+
+        [Fact]
+        public void UninstallRemovesWhatInstallPut()
+        {
+            MakeCab();
+            Run("/i");
+            Assert.All(gacNames, name => Assert.True(InGac(name), name));
+            string log = Run("/u");
+
+            Assert.All(gacNames, name => Assert.False(InGac(name), name));
+            Assert.False(Directory.Exists(installDir));
+            Assert.False(Directory.Exists(RegistryDir("")));
+            Assert.Contains("Uninstallation finished.", log);
+        }
+
         string Run(string option)
         {
             string stubs = AppDomain.CurrentDomain.BaseDirectory;
@@ -74,6 +108,42 @@ namespace ACLMInstaller.Tests
                 proc.WaitForExit();
             }
             return string.Concat(Directory.GetFiles(Path.Combine(root, "log")).OrderBy(f => f).Select(File.ReadAllText));
+        }
+
+        void MakeCab()
+        {
+            string dir = Path.Combine(root, "cab");
+            foreach (string name in programFileNames)
+            {
+                File.WriteAllText(Path.Combine(dir, name), "content of " + name);
+            }
+            foreach (string name in gacNames)
+            {
+                AssemblyName assemblyName = new AssemblyName(name);
+                assemblyName.KeyPair = new StrongNameKeyPair(new RSACryptoServiceProvider(1024).ExportCspBlob(true));
+                AssemblyBuilder builder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Save, dir);
+                builder.DefineDynamicModule(name, name + ".dll");
+                builder.Save(name + ".dll");
+            }
+            ProcessStartInfo psi = new ProcessStartInfo("gcab", "-c -z -n \"" + Path.Combine(root, "exe", "1.cab") + "\" "
+                + string.Join(" ", Directory.GetFiles(dir).Select(f => "\"" + f + "\"")));
+            psi.UseShellExecute = false;
+            using (Process proc = Process.Start(psi))
+            {
+                proc.WaitForExit();
+                Assert.Equal(0, proc.ExitCode);
+            }
+        }
+
+        bool InGac(string name)
+        {
+            return Directory.GetFiles(Path.Combine(root, "gac", "lib", "mono", "gac"), name + ".dll", SearchOption.AllDirectories).Any();
+        }
+
+        // Mono keeps HKEY_LOCAL_MACHINE in folders, one a key, under MONO_REGISTRY_PATH.
+        string RegistryDir(string below)
+        {
+            return Path.Combine(root, "reg", "LocalMachine", "software", "mellador", "cpss8", below);
         }
 
         void DeleteInstallDir()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace ACLMInstaller.Tests
@@ -40,6 +41,32 @@ namespace ACLMInstaller.Tests
             {
                 Environment.SetEnvironmentVariable("DMI_ID_PATH", null);
                 Directory.Delete(dmi, true);
+            }
+        }
+
+        [Fact]
+        public void LogPastOneMiBMovesToFirstOldLogAndStartsANewOne()
+        {
+            string log = (string)typeof(LogUtil).GetField("strFileName", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string oldLog = Path.Combine(Path.GetDirectoryName(log), Path.GetFileNameWithoutExtension(log) + "_1" + Path.GetExtension(log));
+            try
+            {
+                LogUtil.LogMsg("before rollover");
+                using (FileStream fs = new FileStream(log, FileMode.Open))
+                {
+                    fs.SetLength(1048577);
+                }
+                LogUtil.LogMsg("after rollover");
+
+                Assert.Equal(1048577, new FileInfo(oldLog).Length);
+                string[] lines = File.ReadAllLines(log);
+                Assert.Single(lines);
+                Assert.EndsWith(" - after rollover", lines[0]);
+            }
+            finally
+            {
+                File.Delete(log);
+                File.Delete(oldLog);
             }
         }
     }
