@@ -270,9 +270,11 @@ namespace ACLMInstaller
                     // OpenSubKey returns null when the key is absent, and SetValue below then
                     // throws; the catch turns that into false. The key is expected to come from
                     // the .reg import in ExtractRegistry.
-                    RegistryKey regGZ = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8\ActiveCheck", true);
-                    //set registry values
-                    regGZ.SetValue("SysID", ss.SysId);
+                    using (RegistryKey regGZ = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8\ActiveCheck", true))
+                    {
+                        //set registry values
+                        regGZ.SetValue("SysID", ss.SysId);
+                    }
                     LogUtil.LogMsg("Successfully set registry key values for ProductLine and SysId");
                     return true;
                 }
@@ -459,9 +461,9 @@ namespace ACLMInstaller
         {
             get
             {
-                // Recomputed on every read. The answer rests only on whether this file exists at a
-                // fixed path on drive C:.
-                if (File.Exists(@"c:\windows\syswow64\notepad.exe"))
+                // Recomputed on every read. The answer rests only on whether this file exists in
+                // the Windows folder, on whichever drive that is.
+                if (File.Exists(Environment.GetEnvironmentVariable("windir") + @"\syswow64\notepad.exe"))
                 {
                     return true;
                 }

@@ -36,6 +36,7 @@ namespace ACLMInstaller
         /// </summary>
         private static void WriteMsg(string message)
         {
+            FileStream fs = null;
             try
             {
                 if (!Directory.Exists(Path.GetDirectoryName(strFileName)))
@@ -44,7 +45,7 @@ namespace ACLMInstaller
                 }
                 byte[] buf = Encoding.UTF8.GetBytes(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " - " + message + Environment.NewLine);
                 
-                FileStream fs = new FileStream(strFileName, FileMode.Append, FileAccess.Write);
+                fs = new FileStream(strFileName, FileMode.Append, FileAccess.Write);
                 if (fs.Length > MaxTraceFileSize)
                 {
                     fs.Close();
@@ -53,10 +54,16 @@ namespace ACLMInstaller
                     fs = new FileStream(strFileName, FileMode.Create, FileAccess.Write);
                 }
                 fs.Write(buf, 0, buf.Length);
-                fs.Close();
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (fs != null)
+                {
+                    fs.Close();
+                }
             }
         }
 

@@ -17,20 +17,21 @@ namespace ACLMInstaller
             {
                 bool ret = true;
                 LogUtil.LogMsg("Installation starting.");
-                // Each assignment replaces the last result, so every step runs even after a
-                // failure. The final false ends the loop after one pass.
+                // A step runs only when every step before it succeeded; the extracted files are
+                // deleted either way. The break ends the loop after one pass and keeps the result.
                 while (ret) //only run this once, to ease the installation exiting
                 {
                     ret = iu.ExtractAllCab();
-                    ret = iu.CopyFilesProgramFiles();
-                    ret = iu.CopyFilesGac();
-                    ret = iu.ExtractRegistry();
-                    ret = iu.SetRegistryValues();
-                    ret = iu.DeleteExtractedFiles();
-                    ret = false;
+                    ret = ret && iu.CopyFilesProgramFiles();
+                    ret = ret && iu.CopyFilesGac();
+                    ret = ret && iu.ExtractRegistry();
+                    ret = ret && iu.SetRegistryValues();
+                    ret = iu.DeleteExtractedFiles() && ret;
+                    break;
                 }
 
-                LogUtil.LogMsg("Installation finished.");
+                LogUtil.LogMsg(ret ? "Installation finished." : "Installation failed.");
+                System.Environment.ExitCode = ret ? 0 : 1;
             }
             else if (strOption == "/u")
             {

@@ -29,6 +29,7 @@ namespace ACLMInstaller.Tests
         };
         readonly string root = Path.Combine(Path.GetTempPath(), "aclm-test-" + Guid.NewGuid().ToString("N"));
         readonly string installDir = InstallUtils.programsFileDir.Replace('\\', '/');
+        int exitCode;
 
         public InstallerTests()
         {
@@ -54,7 +55,10 @@ namespace ACLMInstaller.Tests
             string log = Run("/i");
 
             Assert.Contains("Cab file does not exist", log);
-            Assert.False(Directory.Exists(installDir) && Directory.EnumerateFileSystemEntries(installDir).Any());
+            Assert.False(Directory.Exists(installDir));
+            Assert.DoesNotContain("Creating registry keys", log);
+            Assert.EndsWith("Installation failed." + Environment.NewLine, log);
+            Assert.Equal(1, exitCode);
         }
 
         [Fact]
@@ -71,6 +75,7 @@ namespace ACLMInstaller.Tests
             Assert.Matches("name=\"SysID\"\\s+type=\"string\">1589<", File.ReadAllText(RegistryDir("activecheck/values.xml")));
             Assert.False(Directory.Exists(Path.Combine(root, "exe", "ACLMExtractedFiles")));
             Assert.EndsWith("Installation finished." + Environment.NewLine, log);
+            Assert.Equal(0, exitCode);
             Assert.DoesNotContain("StackTrace is:", log);
         }
 
@@ -106,6 +111,7 @@ namespace ACLMInstaller.Tests
             using (Process proc = Process.Start(psi))
             {
                 proc.WaitForExit();
+                exitCode = proc.ExitCode;
             }
             return string.Concat(Directory.GetFiles(Path.Combine(root, "log")).OrderBy(f => f).Select(File.ReadAllText));
         }
