@@ -270,10 +270,10 @@ namespace ACLMInstaller
                     // OpenSubKey returns null when the key is absent, and SetValue below then
                     // throws; the catch turns that into false. The key is expected to come from
                     // the .reg import in ExtractRegistry.
-                    using (RegistryKey regGZ = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8\ActiveCheck", true))
+                    using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8\ActiveCheck", true))
                     {
                         //set registry values
-                        regGZ.SetValue("SysID", ss.SysId);
+                        regKey.SetValue("SysID", ss.SysId);
                     }
                     LogUtil.LogMsg("Successfully set registry key values for ProductLine and SysId");
                     return true;
@@ -479,8 +479,8 @@ namespace ACLMInstaller
                 String strPath = is64Bit ? "Wow6432Node\\" : "";
 
                 // Existence is checked first because DeleteSubKeyTree throws on a missing key.
-                RegistryKey regGZ = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + strPath + @"MellaDor\CPSS8");
-                if (regGZ != null)
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + strPath + @"MellaDor\CPSS8");
+                if (regKey != null)
                 {
                     Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + strPath + @"MellaDor\CPSS8");
                 }
