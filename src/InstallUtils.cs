@@ -266,7 +266,6 @@ namespace ACLMInstaller
                 if (ss.GetWMIProperties())
                 {
                     LogUtil.LogMsg("Setting registry key values for ProductLine and SysId");
-                    String str64RegPath = is64Bit ? "Wow6432Node\\" : "";
                     // OpenSubKey returns null when the key is absent, and SetValue below then
                     // throws; the catch turns that into false. The key is expected to come from
                     // the .reg import in ExtractRegistry.
@@ -299,10 +298,9 @@ namespace ACLMInstaller
             try
             {
                 LogUtil.LogMsg("Deleting registry keys");
-                String strPath = is64Bit ? "Wow6432Node\\" : "";
                 // DeleteSubKeyTree throws when the key does not exist. Uninstalling from a machine
                 // without it therefore logs an error and returns false.
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + strPath + @"MellaDor\CPSS8"); //delete registry keys (WOW included)
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8"); //delete registry keys (WOW included)
                 LogUtil.LogMsg("Successfully deleted registry keys");
             }
             catch (Exception ex)
@@ -476,13 +474,11 @@ namespace ACLMInstaller
         {
             try
             {
-                String strPath = is64Bit ? "Wow6432Node\\" : "";
-
                 // Existence is checked first because DeleteSubKeyTree throws on a missing key.
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + strPath + @"MellaDor\CPSS8");
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8");
                 if (regKey != null)
                 {
-                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + strPath + @"MellaDor\CPSS8");
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + str64RegPath + @"MellaDor\CPSS8");
                 }
             }
             catch (Exception ex)
